@@ -295,6 +295,8 @@ namespace CW_hook
             {
                 if (front == WaveFronts.Square)
                     sound_buffer[place] = CountSample((place) * arg);
+                else if (front == WaveFronts.Triangle)
+                    sound_buffer[place] = CountSample((place) * arg, start_pos, place, border);
                 else
                     sound_buffer[place] = CountSample((place) * arg, start_pos, place, border, args);
             }
