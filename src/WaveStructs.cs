@@ -59,7 +59,6 @@ namespace CW_hook
             wBitsPerSample = (ushort)bits;
             nBlockAlign = (ushort)(channels * bits / 8);
             nAvgBytesPerSec = nSamplesPerSec * nBlockAlign;
-            cbSize = 0;
         }
     }
 }

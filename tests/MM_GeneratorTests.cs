@@ -64,7 +64,6 @@ namespace CW_hook.Tests
         [Fact]
         public void Program_exits_with_1_when_the_device_is_refused()
         {
-            Console.SetIn(new StringReader("E\n"));
             Assert.Equal(1, Program.Main(new[] { "1" }));
         }
 
