@@ -105,7 +105,7 @@ namespace CW_hook
         private IntPtr OutDevice;
 
         private byte[] sound_buffer;    // The sound buffer, filed with amplitudes
-        private WAVEHDR pwh;          // The Header for packett of amplitudes
+        private WAVEHDR[] pwh;          // The Header for packett of amplitudes, in an array to pin it in place
         private GCHandle m_HeaderHandle;
         private GCHandle m_HeaderDataHandle;
         private WaveDelegate WaveDoneProc;
@@ -259,7 +259,7 @@ namespace CW_hook
             // Four seconds of 8-bit mono audio at 44100 Hz is 176400 bytes. Any longer letter is
             // cut off there.
             sound_buffer = new byte[4 * SPS];
-            pwh = new WAVEHDR();
+            pwh = new WAVEHDR[1];
             List_of_devices = GetOutDevices();
             is_work = false;
 
@@ -406,6 +406,7 @@ namespace CW_hook
             // Zero means there is nothing to play, so Start returns false without opening the
             // driver queue.
             if (buf_length <= 0) return false;
+            ReleaseSignal();
             m_HeaderHandle = GCHandle.Alloc(pwh, GCHandleType.Pinned);
             m_HeaderDataHandle = GCHandle.Alloc(sound_buffer, GCHandleType.Pinned);
             // добавляем экземпляр объекта в дескриптор
@@ -413,22 +414,35 @@ namespace CW_hook
             // экземпляр будет доступен из другого потока
 
 
-            pwh.dwUser = (IntPtr)GCHandle.Alloc(this);
-            pwh.lpData = m_HeaderDataHandle.AddrOfPinnedObject();
+            pwh[0].dwUser = (IntPtr)GCHandle.Alloc(this);
+            pwh[0].lpData = m_HeaderDataHandle.AddrOfPinnedObject();
             // Keeps the driver from reading past the 4-second buffer.
-            if ((buf_length <= 0) | (buf_length > (4 * SPS))) pwh.dwBufferLength = 4 * SPS;
-            else pwh.dwBufferLength = (int)buf_length;
-            pwh.dwLoops = 1;
-            pwh.dwFlags = 0;
-            int code_of_mistake = waveOutPrepareHeader(OutDevice, ref pwh, Marshal.SizeOf(pwh));	// Prepare the header for packett
+            if ((buf_length <= 0) | (buf_length > (4 * SPS))) pwh[0].dwBufferLength = 4 * SPS;
+            else pwh[0].dwBufferLength = (int)buf_length;
+            pwh[0].dwLoops = 1;
+            pwh[0].dwFlags = 0;
+            int code_of_mistake = waveOutPrepareHeader(OutDevice, ref pwh[0], Marshal.SizeOf(pwh[0]));	// Prepare the header for packett
 
             if (code_of_mistake != MMSYSERR_NOERROR)
             {
                 return false;
             }
             // Only a header that has been prepared successfully is marked as prepared.
-            pwh.dwFlags = WHDR_PREPARED;
+            pwh[0].dwFlags = WHDR_PREPARED;
             return true;
+        }
+
+        /// <summary>
+        /// Unprepares the last letter's header and frees the three handles PrepareSignal took for it,
+        /// once the driver is done with it.
+        /// </summary>
+        private void ReleaseSignal()
+        {
+            if (!m_HeaderHandle.IsAllocated) return;
+            waveOutUnprepareHeader(OutDevice, ref pwh[0], Marshal.SizeOf(pwh[0]));
+            ((GCHandle)pwh[0].dwUser).Free();
+            m_HeaderDataHandle.Free();
+            m_HeaderHandle.Free();
         }
 
         /// <summary>
@@ -518,7 +532,7 @@ namespace CW_hook
         /// </summary>
         public bool Close()
         {
-            is_work = true;
+            is_work = false;
             try
             {
                 int code_of_mistake = waveOutReset(OutDevice);
@@ -526,6 +540,7 @@ namespace CW_hook
                 {
                     return false;
                 }
+                ReleaseSignal();
                 code_of_mistake = waveOutClose(OutDevice);
                 if (code_of_mistake != MMSYSERR_NOERROR)
                 {
@@ -559,7 +574,7 @@ namespace CW_hook
                 }
                 // Playback runs asynchronously. Completion arrives later through WaveOutProc,
                 // which clears is_work and sets SoundEvent.
-                code_of_mistake = waveOutWrite(OutDevice, ref pwh, Marshal.SizeOf(pwh));
+                code_of_mistake = waveOutWrite(OutDevice, ref pwh[0], Marshal.SizeOf(pwh[0]));
                 if (code_of_mistake != MMSYSERR_NOERROR)
                 {
                     is_work = false;

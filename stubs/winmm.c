@@ -140,6 +140,13 @@ uint32_t waveOutPrepareHeader(DEVICE *dev, WAVEHDR *hdr, uint32_t size)
     return MMSYSERR_NOERROR;
 }
 
+uint32_t waveOutUnprepareHeader(DEVICE *dev, WAVEHDR *hdr, uint32_t size)
+{
+    if (dev == NULL) return MMSYSERR_INVALHANDLE;
+    hdr->dwFlags &= ~WHDR_PREPARED;
+    return MMSYSERR_NOERROR;
+}
+
 uint32_t waveOutWrite(DEVICE *dev, WAVEHDR *hdr, uint32_t size)
 {
     if (dev == NULL) return MMSYSERR_INVALHANDLE;
