@@ -111,7 +111,7 @@ namespace CW_hook.Tests
             Assert.True(generator.SoundEvent.WaitOne(5000));
             Assert.False(generator.is_work);
             Assert.True(generator.Close());
-            // Once closed, no handle of a sent letter keeps a generator alive. It is sent on a thread
+            // Once closed, no handle of the letters sent keeps a generator alive. It is sent on a thread
             // of its own, so that no stack still holds it.
             WeakReference closed = null;
             Thread sending = new Thread(() =>
@@ -119,7 +119,7 @@ namespace CW_hook.Tests
                 MM_Generator sent = new MM_Generator { SoundEvent = new AutoResetEvent(false) };
                 sent.Open(0);
                 sent.TX_letter = new Letter('e', sent);
-                if (sent.Start()) sent.SoundEvent.WaitOne(5000);
+                for (int letters = 0; (letters < 2) && sent.Start(); letters++) sent.SoundEvent.WaitOne(5000);
                 sent.Close();
                 closed = new WeakReference(sent);
             });
