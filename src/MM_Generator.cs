@@ -5,8 +5,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Threading;
 
-using CW_hook;
-
 namespace CW_hook
 {
     public delegate void TextLBL(string str);
@@ -287,7 +285,7 @@ namespace CW_hook
             // Phase step per sample is 2πf/44100; at 750 Hz that is about 0.107 rad. The phase
             // comes from the absolute buffer position rather than from `start_pos`, so each
             // element continues the tone's phase from the buffer start.
-            double arg = (double)friquency * 2 * 3.1416 / 44100;
+            double arg = friquency * 2 * 3.1416 / SPS;
             // Ramp step for the sine-shaped edges. The integer division dot/2 happens first; at
             // dot = 60 this gives π/1320 per sample.
             double args = 3.1416 / ((dot / 2) * 44);
@@ -329,7 +327,7 @@ namespace CW_hook
         private byte CountSample(double x, int strt, int front, int max)
         {
             int counter = ((dot * 44) / 3);
-            double arg = (((double)amplitude) / ((double)counter));
+            double arg = (double)amplitude / counter;
             if ((front - strt) <= counter)
             {
                 arg *= (front - strt);
@@ -418,7 +416,7 @@ namespace CW_hook
             pwh[0].lpData = m_HeaderDataHandle.AddrOfPinnedObject();
             // Keeps the driver from reading past the 4-second buffer.
             if ((buf_length <= 0) | (buf_length > (4 * SPS))) pwh[0].dwBufferLength = 4 * SPS;
-            else pwh[0].dwBufferLength = (int)buf_length;
+            else pwh[0].dwBufferLength = buf_length;
             pwh[0].dwLoops = 1;
             pwh[0].dwFlags = 0;
             int code_of_mistake = waveOutPrepareHeader(OutDevice, ref pwh[0], Marshal.SizeOf(pwh[0]));	// Prepare the header for packett
@@ -452,7 +450,7 @@ namespace CW_hook
         /// </summary>
         private int CreateSound()
         {
-            int max = (int)4 * SPS;	// shall store the maximal value of position
+            int max = 4 * SPS;	// shall store the maximal value of position
             int place = 0;
 
             if ((TX_letter == null) || (TX_letter.CW_code.Count <= 0)) return 0;
