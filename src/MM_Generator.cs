@@ -480,8 +480,6 @@ namespace CW_hook
             {
                 try
                 {
-                    GCHandle h = (GCHandle)wavhdr.dwUser;
-
                     // Without an event there is nobody to signal, so is_work is left as it is.
                     if (SoundEvent == null) return;
 
