@@ -324,17 +324,17 @@ namespace CW_hook
         /// Linear edge shaping over the first and last dot*44/3 samples of an element. At dot = 60
         /// that is 880 samples. The gain rises by amplitude/880 per sample from zero.
         /// </summary>
-        private byte CountSample(double x, int strt, int front, int max)
+        private byte CountSample(double x, int start_pos, int place, int border)
         {
             int counter = ((dot * 44) / 3);
             double arg = (double)amplitude / counter;
-            if ((front - strt) <= counter)
+            if ((place - start_pos) <= counter)
             {
-                arg *= (front - strt);
+                arg *= (place - start_pos);
             }
-            else if ((max - front) <= counter)
+            else if ((border - place) <= counter)
             {
-                arg *= (max - front);
+                arg *= (border - place);
             }
             else return (byte)((Math.Cos(x) * amplitude) + 126);
             return (byte)((Math.Cos(x) * arg) + 127);
@@ -345,18 +345,18 @@ namespace CW_hook
         /// is 660 and args is π/1320. At the ramp's inner end, sin(660·π/1320) = sin(π/2) = 1, so
         /// the gain meets full amplitude without a step.
         /// </summary>
-        private byte CountSample(double x, int strt, int front, int max, double args)
+        private byte CountSample(double x, int start_pos, int place, int border, double args)
         {
             // Integer division, so the ramp length changes in steps as dot changes.
             int counter = ((dot * 44) / 4);
             double arg = 0;
-            if ((front - strt) <= counter)
+            if ((place - start_pos) <= counter)
             {
-                arg = (Math.Sin((front - strt) * args)) * amplitude;
+                arg = (Math.Sin((place - start_pos) * args)) * amplitude;
             }
-            else if ((front + counter) >= max)
+            else if ((place + counter) >= border)
             {
-                arg = (Math.Sin((max - front) * args)) * amplitude;
+                arg = (Math.Sin((border - place) * args)) * amplitude;
             }
             else return (byte)((Math.Cos(x) * amplitude) + 126);
             return (byte)((Math.Cos(x) * arg) + 126);
