@@ -455,15 +455,15 @@ namespace CW_hook
 
             if ((TX_letter == null) || (TX_letter.CW_code.Count <= 0)) return 0;
             // Stops early once the buffer is full, so later elements are dropped.
-            for (int temp = 0; ((place < max) & (temp < TX_letter.CW_code.Count)); temp++)
+            for (int i = 0; ((place < max) & (i < TX_letter.CW_code.Count)); i++)
             {
-                if (TX_letter.CW_code[temp].Sound)
+                if (TX_letter.CW_code[i].Sound)
                 {
-                    Sound((dot * TX_letter.CW_code[temp].Duration), ref place, max);
+                    Sound((dot * TX_letter.CW_code[i].Duration), ref place, max);
                 }
                 else
                 {
-                    Pause((dot * TX_letter.CW_code[temp].Duration), ref place, max);
+                    Pause((dot * TX_letter.CW_code[i].Duration), ref place, max);
                 }
             }
             return place;
